@@ -11,6 +11,8 @@ using ItemSlot = Il2CppScheduleOne.ItemFramework.ItemSlot;
 using NPC = Il2CppScheduleOne.NPCs.NPC;
 using NPCInventory = Il2CppScheduleOne.NPCs.NPCInventory;
 
+[assembly: MelonInfo(typeof(AutonomousDealers.Core), "AutonomousDealers", "1.0.0", "AutonomousDealers")]
+
 namespace AutonomousDealers;
 
 public class Core : MelonMod
