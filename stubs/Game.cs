@@ -32,7 +32,7 @@ namespace Il2CppScheduleOne.GameTime
 {
     public class TimeManager : DevUtilities.NetworkSingleton<TimeManager>
     {
-        public int CurrentTime = 700; // hhmm
+        public int CurrentTime; // hhmm
         public int ElapsedDays;
 
         // One game minute on; the day counts up at midnight.
@@ -264,7 +264,7 @@ namespace Il2CppScheduleOne.NPCs
 
     public class NPCMovement : MonoBehaviour
     {
-        public enum WalkResult { Failed, Interrupted, Stopped, Partial, Success }
+        public enum WalkResult { Failed, Success }
 
         public NavMeshAgent _agent => GetComponent<NavMeshAgent>();
         public Vector3 FootPosition => transform.position;
