@@ -12,10 +12,10 @@ using Xunit;
 public class TripTests
 {
     // A property this far off with a Safe of 4 slots.
-    static StorageEntity Safe(string property, float distance)
+    internal static StorageEntity Safe(string property, float distance)
         => World.Storage(World.Property(property, new Vector3(distance, 0, 0)), "Safe", "", 4);
 
-    static Dealer Dealer(string name, float cash) => World.Dealer<Dealer>(name, new Vector3(), cash);
+    internal static Dealer Dealer(string name, float cash) => World.Dealer<Dealer>(name, new Vector3(), cash);
 
     static Contract Deal(int start, int end)
         => new() { DeliveryWindow = new QuestWindowConfig { WindowStartTime = start, WindowEndTime = end } };
@@ -151,8 +151,8 @@ public class HostJobTests
     public void F9SendsDealersOffOnlyWithTheSettingOn()
     {
         Host.NewWorld(1500);
-        World.Storage(World.Property("Bungalow", new Vector3(50, 0, 0)), "Safe", "", 4);
-        World.Dealer<Dealer>("F9_Benji", new Vector3(), 100);
+        TripTests.Safe("Bungalow", 50);
+        TripTests.Dealer("F9_Benji", 100);
 
         Keyboard.current.f9Key.wasPressedThisFrame = true;
         MelonHost.Frame(0.1f);
@@ -171,7 +171,7 @@ public class HostJobTests
         var home = World.Property("Bungalow", new Vector3(50, 0, 0));
         World.Storage(home, "Safe", "", 4);
         World.Storage(home, "Storage Rack", "Dealer Restock", 4);
-        World.Dealer<Dealer>("Report_Molly", new Vector3(), 300);
+        TripTests.Dealer("Report_Molly", 300);
 
         MelonHost.SceneLoaded("Main");
         MelonHost.Frame(19f);
@@ -186,8 +186,8 @@ public class HostJobTests
     public void LeavingTheSceneGivesBackScheduleAndWalkAreas()
     {
         Host.NewWorld(2300);
-        World.Storage(World.Property("Bungalow", new Vector3(50, 0, 0)), "Safe", "", 4);
-        var dealer = World.Dealer<Dealer>("Reset_Benji", new Vector3(), 100);
+        TripTests.Safe("Bungalow", 50);
+        var dealer = TripTests.Dealer("Reset_Benji", 100);
         Host.Run(1);
         Assert.False(dealer.Behaviour.ScheduleManager.ScheduleEnabled);
 
