@@ -393,7 +393,7 @@ namespace AutonomousDealers
             {
                 // Read every frame, ahead of the 2-second throttle, because wasPressedThisFrame is
                 // only true on the one frame the key goes down.
-                if (TestKeyEnabled.Value && F9Pressed())
+                if (TestKeyEnabled.Value && F9Pressed() && IsServer())
                 {
                     Core.Log.Msg("[trips] F9 pressed: sending dealers to their bases now.");
                     TryStartAll(force: true);
@@ -402,9 +402,10 @@ namespace AutonomousDealers
                 // Unscaled, so the check rate stays at one per 2 real seconds whatever the game
                 // speed.
                 _nextTick = Time.unscaledTime + 2f;
-                if (!TripsEnabled.Value || !IsServer()) return;
+                if (!IsServer()) return;
+                // Trips under way run to their end even with Enabled off, as F9 starts them regardless.
                 ProgressTrips();
-                TryStartAll(force: false);
+                if (TripsEnabled.Value) TryStartAll(force: false);
             }
             catch (Exception e)
             {

@@ -13,8 +13,8 @@ namespace Il2CppFishNet
 {
     public static class InstanceFinder
     {
-        // Single player: the game is the server.
-        public static bool IsServer => true;
+        // Single player: the game is the server. A test sets false to play a client.
+        public static bool IsServer = true;
     }
 }
 

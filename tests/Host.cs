@@ -32,6 +32,8 @@ static class Host
         Core.MaxCustomers.Value = 20;
         Core.DealerSlots.Value = 10;
         DealerTrips.TestKeyEnabled.Value = false;
+        DealerTrips.TripsEnabled.Value = true;
+        Il2CppFishNet.InstanceFinder.IsServer = true;
         return World.Clock(time, day);
     }
 

@@ -148,17 +148,28 @@ public class TripTests
 public class HostJobTests
 {
     [Fact]
-    public void F9SendsDealersOffOnlyWithTheSettingOn()
+    public void F9SendsDealersOffOnlyWithTheSettingOnAndOnTheServer()
     {
         Host.NewWorld(1500);
         TripTests.Safe("Bungalow", 50);
-        TripTests.Dealer("F9_Benji", 100);
+        var dealer = TripTests.Dealer("F9_Benji", 100);
 
         Keyboard.current.f9Key.wasPressedThisFrame = true;
         MelonHost.Frame(0.1f);
         Assert.Equal(0, Host.Count("F9_Benji: heading"));
 
+        // With trips off, the trip F9 starts still runs to its end.
         DealerTrips.TestKeyEnabled.Value = true;
+        DealerTrips.TripsEnabled.Value = false;
+        Keyboard.current.f9Key.wasPressedThisFrame = true;
+        MelonHost.Frame(0.1f);
+        Assert.Equal(1, Host.Count("F9_Benji: heading"));
+        Host.Run(3);
+        Assert.Equal(1, Host.Count("F9_Benji: trip done"));
+
+        // A client starts none: the server runs the dealers.
+        Il2CppFishNet.InstanceFinder.IsServer = false;
+        dealer.ChangeCash(100);
         Keyboard.current.f9Key.wasPressedThisFrame = true;
         MelonHost.Frame(0.1f);
         Assert.Equal(1, Host.Count("F9_Benji: heading"));
