@@ -221,7 +221,7 @@ static class DealerStartSlotsPatch
 }
 
 [HarmonyPatch(typeof(DealerType), nameof(DealerType.Load), typeof(Il2CppScheduleOne.Persistence.Datas.NPCData), typeof(string))]
-static class DealerLoadPatchA
+static class DealerLoadDataPatch
 {
     /// <summary>
     /// Runs before Load so the list already holds the target number of slots when saved contents
@@ -231,7 +231,7 @@ static class DealerLoadPatchA
 }
 
 [HarmonyPatch(typeof(DealerType), nameof(DealerType.Load), typeof(Il2CppScheduleOne.Persistence.Datas.DynamicSaveData), typeof(Il2CppScheduleOne.Persistence.Datas.NPCData))]
-static class DealerLoadPatchB
+static class DealerLoadDynamicDataPatch
 {
     static void Prefix(DealerType __instance) => DealerSlots.TopUp(__instance.Inventory, __instance, "before load");
 }
