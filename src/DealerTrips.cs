@@ -236,11 +236,11 @@ namespace AutonomousDealers
                 // Minutes from now until the window opens, wrapping past midnight. The +1440 keeps
                 // the value non-negative, because C# % keeps the sign of the left side. Example:
                 // now 2330 and start 0015 gives 15 - 1410 + 1440 = 45, which is within the hour.
-                int todo = (ToMins(start) - ToMins(now) + 1440) % 1440;
+                int minsToStart = (ToMins(start) - ToMins(now) + 1440) % 1440;
                 if (inside) { reason = $"a deal window is open ({start:0000}-{end:0000})"; return true; }
                 // A start exactly 60 minutes ahead still counts. A window that has already closed
                 // today wraps to nearly 1440 minutes ahead, so it never holds the trip back.
-                if (todo <= 60) { reason = $"a deal starts at {start:0000}"; return true; }
+                if (minsToStart <= 60) { reason = $"a deal starts at {start:0000}"; return true; }
             }
             return false;
         }
